@@ -11,30 +11,24 @@ namespace PluginConfig.API
 {
     public class PluginConfigurator
     {
-        /// <summary>
-        /// Stand-in only: where the values are kept, by default a folder "config" beside the program.
-        /// </summary>
+        // Stand-in only: where the values are kept, by default a folder "config" beside the program.
         public static string folder = Path.Combine(AppContext.BaseDirectory, "config");
 
-        /// <summary>
-        /// Stand-in only: every configurator made, as the menu lists them.
-        /// </summary>
+        // Stand-in only: every configurator made, as the menu lists them.
         public static readonly List<PluginConfigurator> all = new List<PluginConfigurator>();
 
         private readonly Dictionary<string, string> values;
 
-        private PluginConfigurator(string displayName, string guid)
+        private PluginConfigurator(string guid)
         {
-            this.displayName = displayName;
             this.guid = guid;
-            rootPanel = new ConfigPanel(this);
+            rootPanel = new ConfigPanel { rootConfig = this };
             values = File.Exists(FilePath)
                 ? File.ReadAllLines(FilePath).Select(line => line.Split('=', 2)).Where(pair => pair.Length == 2)
                       .ToDictionary(pair => pair[0].Trim(), pair => pair[1].Trim())
                 : new Dictionary<string, string>();
         }
 
-        public string displayName { get; }
         public string guid { get; }
         public ConfigPanel rootPanel { get; }
         public string iconPath { get; private set; }
@@ -43,20 +37,14 @@ namespace PluginConfig.API
 
         public static PluginConfigurator Create(string displayName, string guid)
         {
-            PluginConfigurator config = new PluginConfigurator(displayName, guid);
+            PluginConfigurator config = new PluginConfigurator(guid);
             all.Add(config);
             return config;
         }
 
-        public void SetIconWithURL(string url)
-        {
-            iconPath = url;
-        }
+        public void SetIconWithURL(string url) => iconPath = url;
 
-        internal string Saved(string key)
-        {
-            return values.TryGetValue(key, out string value) ? value : null;
-        }
+        internal string Saved(string key) => values.GetValueOrDefault(key);
 
         internal void Save(string key, string value)
         {
@@ -68,16 +56,9 @@ namespace PluginConfig.API
 
     public class ConfigPanel
     {
-        internal ConfigPanel(PluginConfigurator rootConfig)
-        {
-            this.rootConfig = rootConfig;
-        }
+        public PluginConfigurator rootConfig { get; internal set; }
 
-        public PluginConfigurator rootConfig { get; }
-
-        /// <summary>
-        /// Stand-in only: the panel's fields and decorators, in the order the menu shows them.
-        /// </summary>
+        // Stand-in only: the fields and decorators, in the menu's order.
         public List<ConfigField> fields { get; } = new List<ConfigField>();
     }
 }
@@ -89,21 +70,16 @@ namespace PluginConfig.API.Fields
         protected ConfigField(ConfigPanel parentPanel, string displayName, string guid)
         {
             this.parentPanel = parentPanel;
-            this.displayName = displayName;
             this.guid = guid;
             parentPanel.fields.Add(this);
         }
 
         public ConfigPanel parentPanel { get; }
-        public string displayName { get; }
         public string guid { get; }
 
         protected string Saved => parentPanel.rootConfig.Saved(guid);
 
-        protected void Save(object value)
-        {
-            parentPanel.rootConfig.Save(guid, value.ToString());
-        }
+        protected void Save(object value) => parentPanel.rootConfig.Save(guid, value.ToString());
     }
 
     public class BoolField : ConfigField
@@ -125,10 +101,7 @@ namespace PluginConfig.API.Fields
 
         public bool value { get; private set; }
 
-        /// <summary>
-        /// Stand-in only: the player sets the field in the menu; the value is saved, then the
-        /// handlers hear of it.
-        /// </summary>
+        // Stand-in only: the player sets the field in the menu; it is saved, then the handlers hear.
         public void ChangeInMenu(bool newValue)
         {
             value = newValue;
@@ -156,9 +129,7 @@ namespace PluginConfig.API.Fields
 
         public T value { get; private set; }
 
-        /// <summary>
-        /// Stand-in only: as BoolField.ChangeInMenu.
-        /// </summary>
+        // Stand-in only, as BoolField.ChangeInMenu.
         public void ChangeInMenu(T newValue)
         {
             value = newValue;
@@ -175,11 +146,6 @@ namespace PluginConfig.API.Decorators
         public ConfigHeader(ConfigPanel parentPanel, string text, int textSize)
             : base(parentPanel, text, null)
         {
-            this.text = text;
-            this.textSize = textSize;
         }
-
-        public string text { get; }
-        public int textSize { get; }
     }
 }

@@ -15,10 +15,8 @@ namespace UnityEngine
     {
         public virtual string name { get; set; }
 
-        /// <summary>
-        /// Clones the object and all below it under parent, keeping its local values, then wakes
-        /// the clone's components.
-        /// </summary>
+        // Clones the object and all below it under parent, keeping its local values, then wakes the
+        // clone's components.
         public static GameObject Instantiate(GameObject original, Transform parent)
         {
             GameObject clone = original.Clone(parent);
@@ -44,10 +42,7 @@ namespace UnityEngine
 
         public Transform transform { get; }
 
-        public T AddComponent<T>() where T : Component
-        {
-            return (T)AddComponent(typeof(T));
-        }
+        public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
         public Component AddComponent(Type type)
         {
@@ -57,12 +52,9 @@ namespace UnityEngine
             return component;
         }
 
-        public T GetComponent<T>()
-        {
-            return components.OfType<T>().FirstOrDefault();
-        }
+        public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
 
-        internal IEnumerable<Component> Components => components;
+        internal IEnumerable<T> OwnComponents<T>() => components.OfType<T>();
 
         private void Attach(Component component)
         {
@@ -81,8 +73,8 @@ namespace UnityEngine
             foreach (Component component in components.Where(c => !(c is Transform)))
                 clone.Attach(component.Copy());
 
-            for (int i = 0; i < transform.childCount; i++)
-                transform.GetChild(i).gameObject.Clone(clone.transform);
+            foreach (Transform child in transform.children)
+                child.gameObject.Clone(clone.transform);
 
             return clone;
         }
@@ -100,54 +92,23 @@ namespace UnityEngine
             set => gameObject.name = value;
         }
 
-        public T GetComponent<T>()
-        {
-            return gameObject.GetComponent<T>();
-        }
+        public T GetComponent<T>() => gameObject.GetComponent<T>();
 
-        /// <summary>
-        /// The object itself first, then each parent up to the root.
-        /// </summary>
-        public T GetComponentInParent<T>()
-        {
-            for (Transform current = transform; current != null; current = current.parent)
-            {
-                T found = current.gameObject.GetComponent<T>();
+        // The object itself first, then each parent up to the root.
+        public T GetComponentInParent<T>() where T : class =>
+            GetComponent<T>() ?? transform.parent?.GetComponentInParent<T>();
 
-                if (found != null)
-                    return found;
-            }
+        // The object itself and everything below it, depth first.
+        public T[] GetComponentsInChildren<T>() => gameObject.OwnComponents<T>()
+            .Concat(transform.children.SelectMany(child => child.GetComponentsInChildren<T>())).ToArray();
 
-            return default;
-        }
-
-        /// <summary>
-        /// The object itself and everything below it, depth first.
-        /// </summary>
-        public T[] GetComponentsInChildren<T>()
-        {
-            List<T> found = gameObject.Components.OfType<T>().ToList();
-
-            for (int i = 0; i < transform.childCount; i++)
-                found.AddRange(transform.GetChild(i).GetComponentsInChildren<T>());
-
-            return found.ToArray();
-        }
-
-        internal virtual Component Copy()
-        {
-            return (Component)MemberwiseClone();
-        }
+        internal Component Copy() => (Component)MemberwiseClone();
     }
 
     public class Transform : Component
     {
         private Transform parentTransform;
-        private readonly List<Transform> children = new List<Transform>();
-
-        internal Transform()
-        {
-        }
+        internal readonly List<Transform> children = new List<Transform>();
 
         public Vector3 localPosition { get; set; } = Vector3.zero;
         public Quaternion localRotation { get; set; } = Quaternion.identity;
@@ -155,14 +116,9 @@ namespace UnityEngine
 
         public int childCount => children.Count;
 
-        public Transform GetChild(int index)
-        {
-            return children[index];
-        }
+        public Transform GetChild(int index) => children[index];
 
-        /// <summary>
-        /// As in Unity, a new parent keeps the world position and rotation.
-        /// </summary>
+        // As in Unity, a new parent keeps the world position and rotation.
         public Transform parent
         {
             get => parentTransform;
@@ -214,31 +170,12 @@ namespace UnityEngine
         public Vector3 forward => rotation * Vector3.forward;
 
         public Vector3 right => rotation * Vector3.right;
-
-        internal override Component Copy()
-        {
-            throw new InvalidOperationException("A GameObject's Transform is made with it.");
-        }
     }
 
     public class MonoBehaviour : Component
     {
-        internal bool started;
-
-        /// <summary>
-        /// Runs the routine to its first yield now; Engine.RunFrame resumes it once a frame.
-        /// </summary>
-        public void StartCoroutine(IEnumerator routine)
-        {
-            Engine.Resume(routine);
-        }
-
-        internal override Component Copy()
-        {
-            MonoBehaviour copy = (MonoBehaviour)base.Copy();
-            copy.started = false;
-            return copy;
-        }
+        // Runs the routine to its first yield now; Engine.RunFrame resumes it once a frame.
+        public void StartCoroutine(IEnumerator routine) => Engine.Resume(routine);
     }
 
     public class Renderer : Component
@@ -254,18 +191,14 @@ namespace UnityEngine
     {
     }
 
-    /// <summary>
-    /// Stands in for the sound device too: Play records the play and says so on the console.
-    /// </summary>
+    // Stands in for the sound device too: Play counts the play and says so on the console.
     public class AudioSource : Component
     {
         public AudioClip clip { get; set; }
         public float spatialBlend { get; set; } = 1f;
         public bool playOnAwake { get; set; } = true;
 
-        /// <summary>
-        /// Stand-in only: how often Play sounded a clip.
-        /// </summary>
+        // Stand-in only.
         public int timesPlayed { get; private set; }
 
         public void Play()
@@ -278,10 +211,8 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>
-    /// Reads a placeholder bundle: a text file with one asset a line, its type and then its name.
-    /// Models come back as empty GameObjects, clips as silent AudioClips.
-    /// </summary>
+    // Reads a placeholder bundle, a text file with one asset a line: its type, then its name. Models
+    // come back as empty GameObjects, clips as silent AudioClips.
     public class AssetBundle : Object
     {
         private readonly Dictionary<string, Object> assets = new Dictionary<string, Object>();
@@ -291,13 +222,13 @@ namespace UnityEngine
             if (!File.Exists(path))
                 return null;
 
-            AssetBundle bundle = new AssetBundle { name = Path.GetFileName(path) };
+            AssetBundle bundle = new AssetBundle();
 
             foreach (string line in File.ReadAllLines(path))
             {
                 string[] parts = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
 
-                if (parts.Length != 2 || line.StartsWith("#"))
+                if (parts.Length != 2)
                     continue;
 
                 if (parts[0] == "GameObject")
@@ -309,31 +240,19 @@ namespace UnityEngine
             return bundle;
         }
 
-        public T LoadAsset<T>(string name) where T : Object
-        {
-            return assets.TryGetValue(name, out Object asset) ? asset as T : null;
-        }
+        public T LoadAsset<T>(string name) where T : Object => assets.GetValueOrDefault(name) as T;
     }
 
     public static class Debug
     {
-        public static void Log(object message)
-        {
-            Console.WriteLine(message);
-        }
-
-        public static void LogWarning(object message)
-        {
-            Console.WriteLine("Warning: " + message);
-        }
+        public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
     }
 
-    /// <summary>
-    /// Stand-in only: the engine's loop, which the host steps one frame at a time.
-    /// </summary>
+    // Stand-in only: the engine's loop, which the host steps one frame at a time.
     public static class Engine
     {
         private static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
+        private static readonly HashSet<MonoBehaviour> started = new HashSet<MonoBehaviour>();
         private static List<IEnumerator> coroutines = new List<IEnumerator>();
 
         internal static void Wake(Component component)
@@ -351,17 +270,12 @@ namespace UnityEngine
                 coroutines.Add(routine);
         }
 
-        /// <summary>
-        /// Start for each behaviour not yet started, Update for every one, then each coroutine
-        /// waiting on the last frame runs on to its next yield.
-        /// </summary>
+        // Start for each behaviour not yet started, Update for every one, then each coroutine that
+        // waited on the last frame runs on to its next yield.
         public static void RunFrame()
         {
-            foreach (MonoBehaviour behaviour in behaviours.Where(b => !b.started).ToList())
-            {
-                behaviour.started = true;
+            foreach (MonoBehaviour behaviour in behaviours.Where(started.Add).ToList())
                 Send(behaviour, "Start");
-            }
 
             foreach (MonoBehaviour behaviour in behaviours.ToList())
                 Send(behaviour, "Update");
