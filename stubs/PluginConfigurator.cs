@@ -67,7 +67,7 @@ namespace PluginConfig.API.Fields
 {
     public abstract class ConfigField
     {
-        protected ConfigField(ConfigPanel parentPanel, string displayName, string guid)
+        protected ConfigField(ConfigPanel parentPanel, string guid)
         {
             this.parentPanel = parentPanel;
             this.guid = guid;
@@ -76,65 +76,56 @@ namespace PluginConfig.API.Fields
 
         public ConfigPanel parentPanel { get; }
         public string guid { get; }
-
-        protected string Saved => parentPanel.rootConfig.Saved(guid);
-
-        protected void Save(object value) => parentPanel.rootConfig.Save(guid, value.ToString());
     }
 
-    public class BoolField : ConfigField
+    public class ValueChangeEvent<T>
     {
-        public class BoolValueChangeEvent
-        {
-            public bool value;
-        }
-
-        public delegate void BoolValueChangeEventDelegate(BoolValueChangeEvent data);
-
-        public event BoolValueChangeEventDelegate onValueChange;
-
-        public BoolField(ConfigPanel parentPanel, string displayName, string guid, bool defaultValue)
-            : base(parentPanel, displayName, guid)
-        {
-            value = bool.TryParse(Saved, out bool saved) ? saved : defaultValue;
-        }
-
-        public bool value { get; private set; }
-
-        // Stand-in only: the player sets the field in the menu; it is saved, then the handlers hear.
-        public void ChangeInMenu(bool newValue)
-        {
-            value = newValue;
-            Save(newValue);
-            onValueChange?.Invoke(new BoolValueChangeEvent { value = newValue });
-        }
+        public T value;
     }
 
-    public class EnumField<T> : ConfigField where T : struct, Enum
+    // Stand-in only: what BoolField and EnumField share.
+    public abstract class ValueField<T, TEvent> : ConfigField where TEvent : ValueChangeEvent<T>, new()
     {
-        public class EnumValueChangeEvent
+        protected ValueField(ConfigPanel parentPanel, string guid, T value)
+            : base(parentPanel, guid)
         {
-            public T value;
+            this.value = value;
         }
 
-        public delegate void EnumValueChangeEventDelegate(EnumValueChangeEvent data);
-
-        public event EnumValueChangeEventDelegate onValueChange;
-
-        public EnumField(ConfigPanel parentPanel, string displayName, string guid, T defaultValue)
-            : base(parentPanel, displayName, guid)
-        {
-            value = Enum.TryParse(Saved, out T saved) ? saved : defaultValue;
-        }
+        public event Action<TEvent> onValueChange;
 
         public T value { get; private set; }
 
-        // Stand-in only, as BoolField.ChangeInMenu.
+        // Stand-in only: the player sets the field in the menu; it is saved, then the handlers hear.
         public void ChangeInMenu(T newValue)
         {
             value = newValue;
-            Save(newValue);
-            onValueChange?.Invoke(new EnumValueChangeEvent { value = newValue });
+            parentPanel.rootConfig.Save(guid, newValue.ToString());
+            onValueChange?.Invoke(new TEvent { value = newValue });
+        }
+    }
+
+    public class BoolField : ValueField<bool, BoolField.BoolValueChangeEvent>
+    {
+        public class BoolValueChangeEvent : ValueChangeEvent<bool>
+        {
+        }
+
+        public BoolField(ConfigPanel parentPanel, string displayName, string guid, bool defaultValue)
+            : base(parentPanel, guid, bool.TryParse(parentPanel.rootConfig.Saved(guid), out bool saved) ? saved : defaultValue)
+        {
+        }
+    }
+
+    public class EnumField<T> : ValueField<T, EnumField<T>.EnumValueChangeEvent> where T : struct, Enum
+    {
+        public class EnumValueChangeEvent : ValueChangeEvent<T>
+        {
+        }
+
+        public EnumField(ConfigPanel parentPanel, string displayName, string guid, T defaultValue)
+            : base(parentPanel, guid, Enum.TryParse(parentPanel.rootConfig.Saved(guid), out T saved) ? saved : defaultValue)
+        {
         }
     }
 }
@@ -144,7 +135,7 @@ namespace PluginConfig.API.Decorators
     public class ConfigHeader : ConfigField
     {
         public ConfigHeader(ConfigPanel parentPanel, string text, int textSize)
-            : base(parentPanel, text, null)
+            : base(parentPanel, null)
         {
         }
     }
