@@ -52,7 +52,7 @@ namespace UnityEngine
             return component;
         }
 
-        public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
+        public T GetComponent<T>() => OwnComponents<T>().FirstOrDefault();
 
         internal IEnumerable<T> OwnComponents<T>() => components.OfType<T>();
 
@@ -113,10 +113,6 @@ namespace UnityEngine
         public Vector3 localPosition { get; set; } = Vector3.zero;
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
-
-        public int childCount => children.Count;
-
-        public Transform GetChild(int index) => children[index];
 
         // As in Unity, a new parent keeps the world position and rotation.
         public Transform parent

@@ -77,8 +77,9 @@ namespace CustomSkulls.Tests
             GameObject torch = new GameObject("Torch");
             torch.transform.position = new Vector3(4f, 1f, 0f);
             torch.AddComponent<MeshRenderer>();
-            new GameObject("Flame").transform.parent = torch.transform;
-            torch.transform.GetChild(0).gameObject.AddComponent<MeshRenderer>();
+            GameObject flame = new GameObject("Flame");
+            flame.transform.parent = torch.transform;
+            flame.AddComponent<MeshRenderer>();
             torch.AddComponent<Torch>();
             return torch;
         }
