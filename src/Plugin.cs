@@ -109,37 +109,37 @@ namespace CustomSkulls
             RocketPrefabChoice = rocketField.value;
 
             disablePickupSoundField.onValueChange +=
-                (PluginConfig.API.Fields.BoolField.BoolValueChangeEvent e) =>
+                (BoolField.BoolValueChangeEvent e) =>
                 {
                     DisablePickupSound = e.value;
                 };
 
             rBlueSkull.onValueChange +=
-                (PluginConfig.API.Fields.BoolField.BoolValueChangeEvent e) =>
+                (BoolField.BoolValueChangeEvent e) =>
                 {
                     ReplaceBlueSkull = e.value;
                 };
 
             rRedSkull.onValueChange +=
-                (PluginConfig.API.Fields.BoolField.BoolValueChangeEvent e) =>
+                (BoolField.BoolValueChangeEvent e) =>
                 {
                     ReplaceRedSkull = e.value;
                 };
 
             rTorch.onValueChange +=
-                (PluginConfig.API.Fields.BoolField.BoolValueChangeEvent e) =>
+                (BoolField.BoolValueChangeEvent e) =>
                 {
                     ReplaceTorch = e.value;
                 };
 
             rRocket.onValueChange +=
-                (PluginConfig.API.Fields.BoolField.BoolValueChangeEvent e) =>
+                (BoolField.BoolValueChangeEvent e) =>
                 {
                     ReplaceRocket = e.value;
                 };
 
             rocketField.onValueChange +=
-                (PluginConfig.API.Fields.EnumField<RocketChoice>.EnumValueChangeEvent e) =>
+                (EnumField<RocketChoice>.EnumValueChangeEvent e) =>
                 {
                     RocketPrefabChoice = e.value;
                 };
@@ -223,7 +223,7 @@ namespace CustomSkulls
                     debugParent = debugParent.parent;
                 }
 
-				Debug.LogWarning("[UltraCircus] Skull hierarchy: " + skullPath);
+                Debug.LogWarning("[UltraCircus] Skull hierarchy: " + skullPath);
 
                 // The toggles are read once at Awake, so changing them affects only skulls created
                 // afterwards.
