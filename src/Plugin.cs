@@ -82,13 +82,13 @@ namespace CustomSkulls
 
             new ConfigHeader(config.rootPanel, "────────────────────────", 24);
 
-            BoolField rBlueSkull =
+            BoolField replaceBlueSkullField =
                 new BoolField(config.rootPanel, "Pomni instead of blue skulls", "replace_blue_skull", true);
-            BoolField rRedSkull =
+            BoolField replaceRedSkullField =
                 new BoolField(config.rootPanel, "Caine instead of red skulls", "replace_red_skull", true);
-            BoolField rTorch =
+            BoolField replaceTorchField =
                 new BoolField(config.rootPanel, "Kinger instead of torches", "replace_torch", true);
-            BoolField rRocket =
+            BoolField replaceRocketField =
                 new BoolField(config.rootPanel, "Jax instead of rockets", "replace_rocket", true);
 
             new ConfigHeader(config.rootPanel, "────────────────────────", 24);
@@ -102,10 +102,10 @@ namespace CustomSkulls
             // Seed the statics from the saved config values; the handlers below only fire on later
             // changes, so without this the defaults would stand until the first edit.
             DisablePickupSound = disablePickupSoundField.value;
-            ReplaceBlueSkull = rBlueSkull.value;
-            ReplaceRedSkull = rRedSkull.value;
-            ReplaceTorch = rTorch.value;
-            ReplaceRocket = rRocket.value;
+            ReplaceBlueSkull = replaceBlueSkullField.value;
+            ReplaceRedSkull = replaceRedSkullField.value;
+            ReplaceTorch = replaceTorchField.value;
+            ReplaceRocket = replaceRocketField.value;
             RocketPrefabChoice = rocketField.value;
 
             disablePickupSoundField.onValueChange +=
@@ -114,25 +114,25 @@ namespace CustomSkulls
                     DisablePickupSound = e.value;
                 };
 
-            rBlueSkull.onValueChange +=
+            replaceBlueSkullField.onValueChange +=
                 (BoolField.BoolValueChangeEvent e) =>
                 {
                     ReplaceBlueSkull = e.value;
                 };
 
-            rRedSkull.onValueChange +=
+            replaceRedSkullField.onValueChange +=
                 (BoolField.BoolValueChangeEvent e) =>
                 {
                     ReplaceRedSkull = e.value;
                 };
 
-            rTorch.onValueChange +=
+            replaceTorchField.onValueChange +=
                 (BoolField.BoolValueChangeEvent e) =>
                 {
                     ReplaceTorch = e.value;
                 };
 
-            rRocket.onValueChange +=
+            replaceRocketField.onValueChange +=
                 (BoolField.BoolValueChangeEvent e) =>
                 {
                     ReplaceRocket = e.value;
