@@ -199,10 +199,10 @@ namespace CustomSkulls
         {
             private static void Postfix(Skull __instance)
             {
-                ItemIdentifier ii =
+                ItemIdentifier itemIdentifier =
                     __instance.GetComponent<ItemIdentifier>();
 
-                if (ii == null)
+                if (itemIdentifier == null)
                     return;
 
                 // Only skulls placed in an ItemPlaceZone are swapped; loose skulls keep their look
@@ -210,7 +210,7 @@ namespace CustomSkulls
                 if (__instance.GetComponentInParent<ItemPlaceZone>() == null)
                     return;
 
-                if (ii.itemType != ItemType.SkullBlue && ii.itemType != ItemType.SkullRed)
+                if (itemIdentifier.itemType != ItemType.SkullBlue && itemIdentifier.itemType != ItemType.SkullRed)
                     return;
 
                 // Print the full hierarchy path for every candidate skull.
@@ -227,17 +227,17 @@ namespace CustomSkulls
 
                 // The toggles are read once at Awake, so changing them affects only skulls created
                 // afterwards.
-                if (ii.itemType == ItemType.SkullBlue && !ReplaceBlueSkull)
+                if (itemIdentifier.itemType == ItemType.SkullBlue && !ReplaceBlueSkull)
                     return;
 
-                if (ii.itemType == ItemType.SkullRed && !ReplaceRedSkull)
+                if (itemIdentifier.itemType == ItemType.SkullRed && !ReplaceRedSkull)
                     return;
 
                 GameObject prefab;
 
-                if (ii.itemType == ItemType.SkullBlue)
+                if (itemIdentifier.itemType == ItemType.SkullBlue)
                     prefab = PomniPrefab;
-                else if (ii.itemType == ItemType.SkullRed)
+                else if (itemIdentifier.itemType == ItemType.SkullRed)
                     prefab = CainePrefab;
                 else
                     return;
@@ -279,7 +279,7 @@ namespace CustomSkulls
                 // used.
                 cosmetic.transform.localPosition = Vector3.zero;
 
-                if (ii.itemType == ItemType.SkullRed)
+                if (itemIdentifier.itemType == ItemType.SkullRed)
                 {
                     cosmetic.transform.position += Vector3.up * 0.3f;
 
