@@ -367,14 +367,14 @@ namespace CustomSkulls
                 );
             }
 
-            private static IEnumerator AddRocketNextFrame(Grenade __instance)
+            private static IEnumerator AddRocketNextFrame(Grenade grenade)
             {
                 // Waits one frame, apparently so the rocket flag and child renderers are set up
                 // after Awake; the checks then repeat since the object may be destroyed or the
                 // toggle changed.
                 yield return null;
 
-                if (__instance == null || !ReplaceRocket || !__instance.rocket)
+                if (grenade == null || !ReplaceRocket || !grenade.rocket)
                     yield break;
 
                 GameObject prefab =
@@ -384,7 +384,7 @@ namespace CustomSkulls
                     yield break;
 
                 MeshRenderer[] renderers =
-                    __instance.GetComponentsInChildren<MeshRenderer>();
+                    grenade.GetComponentsInChildren<MeshRenderer>();
 
                 if (renderers.Length == 0)
                     yield break;
@@ -392,8 +392,8 @@ namespace CustomSkulls
                 foreach (MeshRenderer renderer in renderers)
                     renderer.enabled = false;
 
-                GameObject rocket =
-                    GameObject.Instantiate(prefab, __instance.transform);
+                GameObject cosmetic =
+                    GameObject.Instantiate(prefab, grenade.transform);
 
                 Vector3 extraPosition = Vector3.zero;
                 Vector3 extraRotation = Vector3.zero;
@@ -428,16 +428,16 @@ namespace CustomSkulls
                         break;
                 }
 
-                rocket.transform.localPosition =
+                cosmetic.transform.localPosition =
                     Vector3.up * 0.35f + extraPosition;
 
                 // The base rotation is applied first, then the per-model extra rotation in the
                 // already rotated frame.
-                rocket.transform.localRotation =
+                cosmetic.transform.localRotation =
                     Quaternion.Euler(90f, 90f, 270f) *
                     Quaternion.Euler(extraRotation);
 
-                rocket.transform.localScale =
+                cosmetic.transform.localScale =
                     Vector3.one * (900f * extraScale);
             }
         }
